@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Data.SqlTypes;
+using Cyleno.AC.EntityCore.DbProvider;
 using Cyleno.AC.VacConnectionChecker;
+using SPPSetupExtensions.EntityUpgrade;
+using Stubs;
 
 namespace Example
 {
@@ -11,9 +16,13 @@ namespace Example
             {
                 Check(args[1], int.Parse(args[2]));
             }
+            else if (args.Length == 2 && args[0] == "upgrade")
+            {
+                Upgrade(args[1]);
+            }
             else
             {
-                Console.WriteLine("Usage: check \"HOST;HOST\" PORT");
+                Console.WriteLine("Usage: check \"HOST;HOST\" PORT | upgrade DATABASE.xml");
             }
         }
 
@@ -28,6 +37,29 @@ namespace Example
             else
             {
                 Console.WriteLine("Not connected on port " + port + ": " + errorMessage);
+            }
+        }
+
+        private static void Upgrade(string databaseFile)
+        {
+            var database = new SqlServerStandIn();
+            database.ResultSets.ReadXml(databaseFile);
+            EntityProvider.ProviderFactory = database;
+
+            EntityUpgradeExtension.Run("Server=localhost;Database=Cyleno", Console.WriteLine);
+
+            Console.WriteLine();
+            Console.WriteLine("Calls:");
+
+            foreach (KeyValuePair<string, Dictionary<string, object>> call in database.Calls)
+            {
+                Console.WriteLine(call.Key);
+
+                foreach (KeyValuePair<string, object> parameter in call.Value)
+                {
+                    object value = parameter.Value is SqlBinary ? Convert.ToHexString(((SqlBinary)parameter.Value).Value) : parameter.Value;
+                    Console.WriteLine("    " + parameter.Key + " = " + value);
+                }
             }
         }
     }
