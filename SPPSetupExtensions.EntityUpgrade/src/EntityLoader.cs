@@ -112,7 +112,7 @@ namespace SPPSetupExtensions.EntityUpgrade
                 GetRelatedObject(rootEntity, entitySourceMap);
             }
 
-            return entitySourceMap.Values.SelectMany(x => { return x; }).Distinct().ToList();
+            return entitySourceMap.Values.SelectMany(x => x).Distinct().ToList();
         }
 
         private static List<EntityContainer> GetRootObjects(Dictionary<string, List<EntityContainer>> childs)
@@ -135,11 +135,11 @@ namespace SPPSetupExtensions.EntityUpgrade
             {
                 foreach (EntityContainer child in children)
                 {
-                    var child2 = child.Entity as IEntitySystemName;
+                    var childEntity = child.Entity as IEntitySystemName;
 
-                    if (child2 != null)
+                    if (childEntity != null)
                     {
-                        child2.Id = root.Entity.SystemName;
+                        childEntity.Id = root.Entity.SystemName;
                     }
 
                     root.Entity.AddChildEntity(child.Entity);
