@@ -77,7 +77,7 @@ namespace SPPSetupExtensions.EntityUpgrade
                     { "IdPropertyValueHash", typeof(SqlBinary) }
                 } },
 
-                   TableMap = new System.Collections.Generic.Dictionary<string, string>
+                   TableMap = new Dictionary<string, string>
                 {                    
                     { "OldSysName", "OldSysName" },
                     { "OldSysNameHash", "OldSysNameHash" },
