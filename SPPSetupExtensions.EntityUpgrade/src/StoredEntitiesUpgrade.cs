@@ -1,6 +1,7 @@
 using System;
 
 using Cyleno.AC.EntityCore.DbProvider;
+using Cyleno.MBP.EntityImpl.Vaw.Config;
 using Cyleno.MBP.Utilities.Serialization;
 using Cyleno.RCOP.DataAccess;
 using Cyleno.RCOP.DataAccessObject.CompositeTypes;
@@ -116,7 +117,7 @@ namespace SPPSetupExtensions.EntityUpgrade
                 foreach (GetVawTemplateResult template in _dBProviderBr.GetVawTemplate())
                 {
                     string xml;
-                    Cyleno.MBP.EntityImpl.Vaw.Config.EndpointJobConfigurationV2 vawJobTemplateJobConfigurationV2;
+                    EndpointJobConfigurationV2 vawJobTemplateJobConfigurationV2;
 
                     try
                     {
@@ -124,7 +125,7 @@ namespace SPPSetupExtensions.EntityUpgrade
                             template.TemplateName,
                             _log);
                         xml = xmlConvertor.Convert();
-                        vawJobTemplateJobConfigurationV2 = Cyleno.MBP.EntityImpl.Vaw.Config.EndpointJobConfigurationV2.MakeJobConfiguration(xml, false);
+                        vawJobTemplateJobConfigurationV2 = EndpointJobConfigurationV2.MakeJobConfiguration(xml, false);
                     }
                     catch
                     {
